@@ -26,6 +26,7 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
         private Mutex m_StartdriveMutex;
         private EventWaitHandle m_ListenerThreadExit;
         private Thread m_IntegrityThread;
+        private Thread m_MutexOwnershipThread;
         private ShowErrorInfo m_ShowErrorInfo;
         private bool m_bMutextOwner;
         #endregion
@@ -38,7 +39,8 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
             if (!Mutex.TryOpenExisting(Constants.StartdriveMutexGUID, out m_StartdriveMutex))
             {
                 m_bMutextOwner = true;
-                m_StartdriveMutex = new Mutex(m_bMutextOwner, Constants.StartdriveMutexGUID);
+                // Another instance may create it first; then this one owns it only after waiting.
+                m_StartdriveMutex = new Mutex(m_bMutextOwner, Constants.StartdriveMutexGUID, out m_bMutextOwner);
             }
             
             // Create an instance to preserve ui window handle and start IntegrityChecker.exe
@@ -47,15 +49,15 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
             
             var processStartInfo =
                     new ProcessStartInfo { FileName = integrityCheckerPath, WindowStyle = ProcessWindowStyle.Hidden };
-            Process.Start(processStartInfo);
+            Process.Start(processStartInfo)?.Dispose();
         }
 
         void IIntegrityListenerService.StartListener()
         {
             if (!m_bMutextOwner)
             {
-                var threadGetMutexOwnership = new Thread(WorkerThreadGetMutexOwnership);
-                threadGetMutexOwnership.Start();
+                m_MutexOwnershipThread = new Thread(WorkerThreadGetMutexOwnership);
+                m_MutexOwnershipThread.Start();
             }
 
             m_IntegrityThread = new Thread(WorkerThread);
@@ -66,6 +68,8 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
         {
             // Signal thread to exit
             m_ListenerThreadExit.Set();
+            // The ownership thread may still wait on the mutex, so it ends before the mutex is disposed.
+            m_MutexOwnershipThread?.Join();
             m_StartdriveMutex?.Dispose();
         }
         
@@ -130,7 +134,8 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
                 var waitHandles = AcquireMutexAndEventHandle();
 
                 // Mutex could not able to acquired from IntegrityspecificData.Mutex. So no Integrity container has enabled.
-                if (waitHandles.Count < 3)
+                // A checker with one check enabled creates only that check's failure event.
+                if (waitHandles.Count < 2)
                 {
                     string rhinoMessageBoxText = new MultiLanguageString(Constants.MonitoringServiceStopped, typeof(Resources.Resources)).ToString();
                     msgArgs.CoreText = rhinoMessageBoxText;
@@ -144,7 +149,7 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
                     return;
                 }
 
-                // The exit event is appended last, so with three handles before it, index 3 means
+                // The exit event is appended last, after two or three handles, so its index means
                 // Cleanup was called and no error is shown.
                 waitHandles.Add(m_ListenerThreadExit);
 
@@ -152,8 +157,15 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
                 // signalled.
                 var index = WaitHandle.WaitAny(waitHandles.ToArray());
 
-                // Indexes 0 to 2 all fall through to the violation message; only index 3 leaves
-                // quietly.
+                if (index == waitHandles.Count - 1)
+                {
+                    // Closes the checker's handles opened here; the exit event stays for the other thread.
+                    waitHandles.Remove(m_ListenerThreadExit);
+                    waitHandles.ForEach(waitHandle => waitHandle.Dispose());
+                    return;
+                }
+
+                // The other indexes all fall through to the violation message.
                 switch (index)
                 {
                     case 0:
@@ -188,8 +200,8 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
         }
 
         /// <summary>
-        /// Runs only when another instance already created the application mutex; keeps waiting for
-        /// ownership until the exit event is set.
+        /// Runs only when another instance already created the application mutex; waits for ownership,
+        /// then holds it until the exit event is set.
         /// </summary>
         private void WorkerThreadGetMutexOwnership()
         {
@@ -216,6 +228,9 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
                     // loop going.
                     index = -1;
                 }
+
+                // The mutex is owned now: wait for the exit event alone.
+                waitHandles = new WaitHandle[] { m_ListenerThreadExit };
             } while (index != 0);
         }
         

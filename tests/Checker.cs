@@ -8,7 +8,8 @@ namespace Tests
 {
     /// <summary>
     /// Plays a healthy checker in this process, then runs the watcher as its host would. As a child
-    /// process it takes the case as its argument: violation, died or quiet.
+    /// process it takes the case as its argument: violation, died, quiet or single (quiet, with only
+    /// the file integrity check enabled).
     /// </summary>
     static class Checker
     {
@@ -23,9 +24,10 @@ namespace Tests
 
         /// <summary>
         /// Creates the integrity mutex, held by a thread that lives on or, when it dies, ends without
-        /// releasing it, and both failure events, all kept referenced; returns the file integrity event.
+        /// releasing it, and the failure events of the enabled checks, all kept referenced; returns the
+        /// file integrity event.
         /// </summary>
-        internal static EventWaitHandle Play(bool dies)
+        internal static EventWaitHandle Play(bool dies, bool bothChecks = true)
         {
             var holder = new Thread(() =>
             {
@@ -44,18 +46,21 @@ namespace Tests
             {
                 holder.Join();
             }
-            s_TiaIntegrityFailed = new EventWaitHandle(false, EventResetMode.ManualReset, Constants.TiaIntegrityFailedEventName);
+            if (bothChecks)
+            {
+                s_TiaIntegrityFailed = new EventWaitHandle(false, EventResetMode.ManualReset, Constants.TiaIntegrityFailedEventName);
+            }
             s_FileIntegrityFailed = new EventWaitHandle(false, EventResetMode.ManualReset, Constants.FileIntegrityFailedEventName);
             return s_FileIntegrityFailed;
         }
 
         static int Main(string[] args)
         {
-            var failure = Play(args[0] == "died");
+            var failure = Play(args[0] == "died", args[0] != "single");
             IIntegrityListenerService service = IntegrityListenerService.GetIntegrityListenerService();
             service.Initialize(CheckerPath);
             service.StartListener();
-            if (args[0] == "quiet")
+            if (args[0] == "quiet" || args[0] == "single")
             {
                 service.Cleanup();
                 // The host goes on for a while, long enough for an error posted by mistake to end it.

@@ -59,10 +59,12 @@ namespace Tests
             AssertEndsWith(Texts.MonitoringServiceStopped, RunChild("Tests.exe", "died"));
         }
 
-        [Fact]
-        public void CleanupStopsQuietly()
+        [Theory]
+        [InlineData("quiet")]
+        [InlineData("single")]
+        public void CleanupStopsQuietly(string checks)
         {
-            var result = RunChild("Tests.exe", "quiet");
+            var result = RunChild("Tests.exe", checks);
             Assert.Equal(0, result.exitCode);
             Assert.DoesNotContain("SecurityException", result.stderr);
         }
@@ -79,7 +81,10 @@ namespace Tests
             IIntegrityListenerService second = IntegrityListenerService.GetIntegrityListenerService();
             second.Initialize(Checker.CheckerPath);
             second.StartListener();
+            var processorTime = Process.GetCurrentProcess().TotalProcessorTime;
             Thread.Sleep(1000);
+            // Holding the mutex takes no processor time.
+            Assert.True(Process.GetCurrentProcess().TotalProcessorTime - processorTime < TimeSpan.FromMilliseconds(500));
             Assert.False(TakeApplicationMutex(100));
 
             second.Cleanup();
