@@ -38,9 +38,8 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
             m_ListenerThreadExit = new EventWaitHandle(false, EventResetMode.ManualReset);
             if (!Mutex.TryOpenExisting(Constants.StartdriveMutexGUID, out m_StartdriveMutex))
             {
-                m_bMutextOwner = true;
                 // Another instance may create it first; then this one owns it only after waiting.
-                m_StartdriveMutex = new Mutex(m_bMutextOwner, Constants.StartdriveMutexGUID, out m_bMutextOwner);
+                m_StartdriveMutex = new Mutex(true, Constants.StartdriveMutexGUID, out m_bMutextOwner);
             }
             
             // Create an instance to preserve ui window handle and start IntegrityChecker.exe
@@ -174,8 +173,6 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
                         break;
                     case 2:
                         break;
-                    case 3:
-                        return;
                     default:
                         break;
                 }
