@@ -28,7 +28,7 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
         private Thread m_IntegrityThread;
         private Thread m_MutexOwnershipThread;
         private ShowErrorInfo m_ShowErrorInfo;
-        private bool m_bMutextOwner;
+        private bool m_bMutexOwner;
         #endregion
 
         #region IIntegrityListenerService members
@@ -39,7 +39,7 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
             if (!Mutex.TryOpenExisting(Constants.StartdriveMutexGUID, out m_StartdriveMutex))
             {
                 // Another instance may create it first; then this one owns it only after waiting.
-                m_StartdriveMutex = new Mutex(true, Constants.StartdriveMutexGUID, out m_bMutextOwner);
+                m_StartdriveMutex = new Mutex(true, Constants.StartdriveMutexGUID, out m_bMutexOwner);
             }
             
             // Create an instance to preserve ui window handle and start IntegrityChecker.exe
@@ -53,7 +53,7 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
 
         void IIntegrityListenerService.StartListener()
         {
-            if (!m_bMutextOwner)
+            if (!m_bMutexOwner)
             {
                 m_MutexOwnershipThread = new Thread(WorkerThreadGetMutexOwnership);
                 m_MutexOwnershipThread.Start();
