@@ -79,13 +79,13 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
         private List<WaitHandle> AcquireMutexAndEventHandle()
         {
             var waitHandles = new List<WaitHandle>();
-            Mutex m_MainMutex;
+            Mutex integrityMutex;
 
             var timeout = DateTime.UtcNow;
 
             // Spins without sleeping until the checker creates its mutex; after about 10 seconds
             // an empty list is returned.
-            while (Mutex.TryOpenExisting(Constants.IntegrityMutexGUID, out m_MainMutex) == false)
+            while (Mutex.TryOpenExisting(Constants.IntegrityMutexGUID, out integrityMutex) == false)
             {
                 // If Mutex is not created by IntegrityChecker.exe, neither FileIntegrity nor Tia integrity Check container is enabled.
                 var duration = DateTime.UtcNow - timeout;
@@ -99,7 +99,7 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
 
             // Index 0 is the checker's mutex; WaitAny acquiring it means the checker released it
             // or exited, either way monitoring has ended.
-            waitHandles.Add(m_MainMutex);
+            waitHandles.Add(integrityMutex);
 
             EventWaitHandle fileNameCheckException;
             EventWaitHandle assemblyCheckException;
@@ -271,8 +271,8 @@ namespace Siemens.MC.Drives.Common.StartdriveIntegrityWatcher
         /// </summary>
         internal void Init()
         {
-            var m_MainHwnd = Process.GetCurrentProcess().MainWindowHandle;
-            m_MainControl = Control.FromHandle(m_MainHwnd);
+            var mainHwnd = Process.GetCurrentProcess().MainWindowHandle;
+            m_MainControl = Control.FromHandle(mainHwnd);
         }
 
         internal void PostError()
